@@ -137,6 +137,15 @@ static int checkDevices(int n, const unsigned *devNos)
     return 1;
 }
 
+/* Drops the data callback and its device list; called with the lock held. */
+static void dropDataCallback(void)
+{
+    free(dataDevices);
+    dataDevices = NULL;
+    numDataDevices = 0;
+    dataCallback = NULL;
+}
+
 static int registered(unsigned devNo)
 {
     int i;
@@ -297,12 +306,9 @@ int MdiFreeLibrary(void)
         free(gauges[i].values);
     }
     free(gauges);
-    free(dataDevices);
     gauges = NULL;
-    dataDevices = NULL;
     numGauges = 0;
-    numDataDevices = 0;
-    dataCallback = NULL;
+    dropDataCallback();
     msgCallback = NULL;
     initialised = 0;
     pthread_mutex_unlock(&lock);
@@ -323,11 +329,13 @@ int MdiGetDevice(unsigned DevNo, sMdiDevice *pDevice)
 int MdiGetVersion(sMdiVersion *pVersion)
 {
     static const sMdiVersion version = { { 1, 2, 3, 4 }, { 0, 0, 0, 0 } };
+    int result;
     pthread_mutex_lock(&lock);
+    result = initialised ? 1 : MDI_FAILURE;
     if (initialised)
         *pVersion = version;
     pthread_mutex_unlock(&lock);
-    return initialised ? 1 : MDI_FAILURE;
+    return result;
 }
 
 int MdiPollData(int numDevices, const unsigned *pDevNoArray, double *pData)
@@ -374,10 +382,7 @@ int MdiUnregisterDataCallback(MdiDataCallback callback_func)
     pthread_mutex_lock(&lock);
     if (initialised && dataCallback && callback_func == dataCallback)
     {
-        free(dataDevices);
-        dataDevices = NULL;
-        numDataDevices = 0;
-        dataCallback = NULL;
+        dropDataCallback();
         result = 1;
     }
     pthread_mutex_unlock(&lock);
