@@ -62,7 +62,7 @@ namespace MdiLibCSharp.Example
                 var values = new double[numDevices];
                 GCHandle handle = GCHandle.Alloc(devNos, GCHandleType.Pinned);
                 MdiLib.MdiRequestData(devNos.Length, handle.AddrOfPinnedObject());
-                if (MdiLib.MdiPollData(devNos.Length, handle.AddrOfPinnedObject(), out values[0]) > 0)
+                if (MdiLib.MdiPollData(devNos.Length, handle.AddrOfPinnedObject(), values) > 0)
                 {
                     Console.WriteLine("Poll: " + string.Join(", ", devNos.Select((devNo, i) => $"device {devNo} = {Value(values[i])}")));
                 }

@@ -279,7 +279,7 @@ namespace MdiLibCSharp
         /// The NO_VAL value can be detected using the equal operator “==” and the MDI_NO_VAL constant for the data type double.</param>
         /// <returns>A value greater than 0 indicates success. Zero or a negative number indicates failure. Treat zero or less as an error.</returns>
         [DllImport(DLLName, CharSet = CharSet.Auto, SetLastError = true)]
-        public static extern int MdiPollData(int numDevices, IntPtr pDevNoArray, out double pData);
+        public static extern int MdiPollData(int numDevices, IntPtr pDevNoArray, [Out] double[] pData);
 
         /// <summary>
         /// Triggers the devices on one side of the optical duplex cable to send data. 

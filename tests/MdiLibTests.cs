@@ -74,7 +74,7 @@ namespace MdiLibCSharp.Tests
         private static double[] Poll(params uint[] devNos)
         {
             var values = new double[devNos.Length];
-            Assert.True(Pinned(devNos, p => MdiLib.MdiPollData(devNos.Length, p, out values[0])) > 0);
+            Assert.True(Pinned(devNos, p => MdiLib.MdiPollData(devNos.Length, p, values)) > 0);
             return values;
         }
 
@@ -173,7 +173,7 @@ namespace MdiLibCSharp.Tests
             Assert.Equal(new[] { 4.0, 1.5 }, Poll(3, 1));
             Assert.Equal(NO_VAL, Poll(2)[0]);
             var values = new double[2];
-            Assert.Equal(MdiLib.MDI_INVALID_DEVNO, Pinned(new uint[] { 1, 4 }, p => MdiLib.MdiPollData(2, p, out values[0])));
+            Assert.Equal(MdiLib.MDI_INVALID_DEVNO, Pinned(new uint[] { 1, 4 }, p => MdiLib.MdiPollData(2, p, values)));
         }
 
         [Fact]
