@@ -167,7 +167,7 @@ namespace MdiLibCSharp
         }
 
         /// <summary>
-        /// This struct contains device description (meta data) returned by MdIInitializeLibrary() and MdiGetDevice()
+        /// This struct contains device description (meta data) returned by MdiInitializeLibrary() and MdiGetDevice()
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         public struct sMdiDevice
@@ -199,7 +199,7 @@ namespace MdiLibCSharp
 
 
         /// <summary>
-        /// Structure for the version complex, returned by MdIVersion()
+        /// Structure for the version complex, returned by MdiGetVersion()
         /// </summary>
         public struct sMdiVersion
         {
@@ -276,7 +276,7 @@ namespace MdiLibCSharp
         /// at least numDevices elements.The i-th return value corresponds to the device in the pDevNoArray with index i.
         /// The value for a device equals the most recently measured value that has been sent to the library from that device.
         /// This value may be the NO_VAL value, if no value has been sent from the device up to the call of MdiPollData.
-        /// The NO_VAL value can be detected using the equal operator “==” and the MDI_NO_VAL constant for the data type double.</param>
+        /// The NO_VAL value can be detected using the equal operator “==” and the NO_VAL constant for the data type double.</param>
         /// <returns>A value greater than 0 indicates success. Zero or a negative number indicates failure. Treat zero or less as an error.</returns>
         [DllImport(DLLName, CharSet = CharSet.Auto, SetLastError = true)]
         public static extern int MdiPollData(int numDevices, IntPtr pDevNoArray, [Out] double[] pData);
