@@ -134,20 +134,12 @@ namespace MdiLibCSharp
             /// the members after it and breaks that match.
             /// </summary>
             isOpto = 1,
-            /// <summary>
-            /// Implicitly 2, because it follows isOpto = 1. An explicit value here would also move
-            /// every member below it.
-            /// </summary>
             isOptoDuplex,
             is108385,
             is16EXu,
             is2000usb,
             isMillimar,
             is817CLM,
-            /// <summary>
-            /// Implicitly 8, counting on from isOpto = 1. For example, isMillimar is 6, is817CLM is
-            /// 7 and this member is 8.
-            /// </summary>
             isMSP2,
             is838EAu,
             is800EWu,
