@@ -12,7 +12,7 @@ using Xunit;
 namespace MdiLibCSharp.Tests
 {
     /// <summary>
-    /// The wrapper's jobs on the stand-in for MDI.dll, with the gauges of devices.txt:
+    /// Tests of the wrapper on the stand-in for MDI.dll, with the gauges of devices.txt:
     /// A (values 1.5 2.5), B (E 3) and C (- 4).
     /// </summary>
     public class MdiLibTests : IDisposable
